@@ -1,0 +1,13 @@
+/*
+ * Lists the outcomes a deferred connect decision can report.
+ */
+namespace PritaZo.Core;
+
+public enum DeferredConnectDecision
+{
+    Wait,
+    AlreadyConnected,
+    MainMenu,
+    LinkIpc,
+    WindowFallback
+}

@@ -1,0 +1,12 @@
+/*
+ * Lists the actions a reconnect step can choose between.
+ */
+namespace PritaZo.Core;
+
+public enum ReconnectAction
+{
+    None,
+    AskVerdict,
+    Connect,
+    SendTicket
+}
