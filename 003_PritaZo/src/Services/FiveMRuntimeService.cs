@@ -314,9 +314,9 @@ public sealed class FiveMRuntimeService : IDisposable
                 FiveMConnectIpc.IsReady(_client.Detect().Edition);
             decision = DeferredConnectRules.Decide(state, _nui, _gameWindowSince, connectIpc, now);
             if (decision == DeferredConnectDecision.Wait) return;
-            // Join means the game is already connecting, so the queued connect and the pending
-            // window are both cleared instead of sending a second connect.
-            if (decision == DeferredConnectDecision.Join)
+            // AlreadyConnected means the game is already connecting, so the queued connect and the
+            // pending window are both cleared instead of sending a second connect.
+            if (decision == DeferredConnectDecision.AlreadyConnected)
             {
                 _client.CancelPendingConnect();
                 Interlocked.Exchange(ref _pendingUntilTicks, 0);
@@ -439,17 +439,17 @@ public sealed class FiveMRuntimeService : IDisposable
         }
         switch (action)
         {
-            // Query and Enter act only while a ticket is held; any other action does nothing this
-            // pass.
-            case ReconnectAction.Query when _reconnect.Ticket is string ticket:
+            // AskVerdict and SendTicket act only while a ticket is held; any other action does
+            // nothing this pass.
+            case ReconnectAction.AskVerdict when _reconnect.Ticket is string ticket:
                 ReconnectVerdict? verdict = await _api.GetVerdictAsync(ticket, cancellation);
                 _reconnect.OnVerdict(verdict, DateTimeOffset.UtcNow);
                 _settings.Log("client.reconnect", "재접속 판정 " + (verdict is null ? "응답 없음" : verdict.Verdict + (verdict.Cause is null ? "" : " (" + verdict.Cause + ")")));
                 break;
-            case ReconnectAction.StartCountdown:
+            case ReconnectAction.Connect:
                 StartCountdown("reconnect");
                 break;
-            case ReconnectAction.Enter when _reconnect.Ticket is string ticket:
+            case ReconnectAction.SendTicket when _reconnect.Ticket is string ticket:
                 // Logs how many places took the lobby entry request, 0 when no sender was given.
                 _settings.Log("client.reconnect", "로비 자동 입장 요청 " + (_sendReconnect?.Invoke(ticket, _reconnect.Nickname) ?? 0) + "곳");
                 break;
