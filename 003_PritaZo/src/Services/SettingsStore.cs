@@ -68,7 +68,7 @@ public sealed class SettingsStore
 
     public void Log(string area, string message)
     {
-        lock (_path)
+        lock (_sync)
         {
             try { File.AppendAllText(Path.Combine(DirectoryPath, "launcher.log"), $"{DateTimeOffset.Now:O} [{area}] {message}{Environment.NewLine}"); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
