@@ -45,7 +45,8 @@ public partial class MainWindow
             SignalServer.UseApiAddress(address);
         _client = new FiveMService(_settings);
         _accounts = new GameAccountService(_settings);
-        _link = new GameLinkServer(LauncherInfo, _settings.Log, App.LinkPort);
+        // A smoke run takes a free port, so it never answers the player's in-game pages.
+        _link = new GameLinkServer(LauncherInfo, _settings.Log, App.SmokeOutput is null ? App.LinkPort : 0);
         _link.Start();
         _runtime = new FiveMRuntimeService(_settings, _client, _servers, () => !_updates.View.Mandatory, App.SmokeOutput is null,
             () => _link.Current, _link.SendReconnect);

@@ -41,7 +41,7 @@ public partial class App
         try
         {
             if (uninstall) LauncherInstaller.Uninstall(layout, deleteUserData: false);
-            else await LauncherInstaller.InstallAsync(layout, File.OpenRead(SetupWindow.PackagePath(self)), self, true, new Progress<InstallProgress>());
+            else await LauncherInstaller.InstallAsync(layout, SetupWindow.OpenPackage(self), self, true, new Progress<InstallProgress>());
             Shutdown(0);
         }
         catch (Exception exception)

@@ -32,7 +32,11 @@ public partial class SetupWindow
         ActionButton.Content = uninstall ? "제거" : installed ? "다시 설치" : "설치";
     }
 
-    public static string PackagePath(string self) => Path.Combine(Path.GetDirectoryName(self)!, PackageFileName);
+    public static Stream OpenPackage(string self)
+    {
+        var path = Path.Combine(Path.GetDirectoryName(self)!, PackageFileName);
+        return File.Exists(path) ? File.OpenRead(path) : throw new FileNotFoundException($"설치 파일 {PackageFileName}을(를) 설치 프로그램과 같은 폴더에서 찾지 못했습니다.", path);
+    }
 
     private async void ActionButton_Click(object sender, RoutedEventArgs e)
     {
@@ -62,7 +66,7 @@ public partial class SetupWindow
                 });
                 try
                 {
-                    var version = await LauncherInstaller.InstallAsync(_layout, File.OpenRead(PackagePath(_self)), _self, option, progress);
+                    var version = await LauncherInstaller.InstallAsync(_layout, OpenPackage(_self), _self, option, progress);
                     TitleText.Text = $"시그널 런처 {version} 설치 완료";
                 }
                 finally
