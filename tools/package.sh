@@ -2,7 +2,8 @@
 # Makes the launcher package: artifacts/PritaZo.Package.zip holds the published bootstrapper,
 # updater and app (Windows x64, on the installed .NET) in the layout that LauncherInstaller
 # requires, and artifacts/PritaZo.Setup.exe installs it. Optional arguments write the update
-# server's manifest URL and public key into the package's update-settings.json.
+# server's manifest URL and public key into the package's update-settings.json and turn updates
+# on; without them the package ships with updates off.
 #   bash tools/package.sh [MANIFEST_URL PUBLIC_KEY]
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -23,7 +24,7 @@ with open(os.path.join(package, "version.json"), "w") as f:
 if len(sys.argv) > 5:
     path = os.path.join(package, "update-settings.json")
     settings = json.load(open(path))
-    settings.update(manifestUrl=sys.argv[4], publicKey=sys.argv[5])
+    settings.update(enabled=True, manifestUrl=sys.argv[4], publicKey=sys.argv[5])
     json.dump(settings, open(path, "w"), indent=2)
 with zipfile.ZipFile(target, "w", zipfile.ZIP_DEFLATED) as z:
     for folder, _, files in os.walk(package):

@@ -53,7 +53,8 @@ public partial class MainWindow
         _link.ReconnectResult += _runtime.OnReconnectResult;
         _runtime.CountdownStarted = () => Dispatcher.BeginInvoke(Restore);
         _runtime.Start(_cancellation.Token);
-        _timer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, async (_, _) => await TickAsync(), Dispatcher);
+        _timer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
+        _timer.Tick += async (_, _) => await TickAsync();
         ShowSettings();
         ShowUpdate();
         Loaded += async (_, _) => await StartAsync();

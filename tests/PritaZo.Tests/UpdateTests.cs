@@ -67,7 +67,7 @@ public sealed class UpdateTests : IDisposable
     public async Task UpdateCheckVerifiesDownloadsAndStages()
     {
         var package = Package("1.1.0");
-        var envelope = Envelope(Manifest(package));
+        var envelope = Envelope(Manifest(package, "1.01.0"));
         using var client = Client(envelope, package);
         var verified = await client.GetManifestAsync(default);
         Assert.Equal(envelope, verified.EnvelopeBytes);
@@ -77,7 +77,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(["downloading", "verifying", "extracting", "ready"], stages.Seen);
         Assert.Equal("new", File.ReadAllText(Path.Combine(staging, "app", "PritaZo.exe")));
         Assert.Equal("1.1.0", UpdateStateStore.Read(staging, "0.0.0").Version);
-        Assert.True(File.Exists(Path.Combine(_root, ".update", "downloads", "1.1.0.zip")));
+        Assert.True(File.Exists(Path.Combine(_root, ".update", "downloads", "1.01.0.zip")));
     }
 
     [Fact]
@@ -109,6 +109,8 @@ public sealed class UpdateTests : IDisposable
         var verified = await client.GetManifestAsync(default);
         await Assert.ThrowsAsync<UpdateSecurityException>(() => client.DownloadAndStageAsync(verified, Path.Combine(_root, ".update"), new Stages(), default));
         Assert.False(Directory.Exists(Path.Combine(_root, ".update", "staging")));
+        using var timedOut = new UpdateClient(Settings, new TestHandler(_ => throw new TaskCanceledException()));
+        await Assert.ThrowsAsync<TimeoutException>(() => timedOut.GetManifestAsync(default));
     }
 
     [Theory]

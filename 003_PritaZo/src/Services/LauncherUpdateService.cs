@@ -51,7 +51,7 @@ public sealed class LauncherUpdateService
                 }
             };
         }
-        catch (Exception exception) when (exception is HttpRequestException or UpdateSecurityException or IOException or JsonException
+        catch (Exception exception) when (exception is HttpRequestException or UpdateSecurityException or IOException or JsonException or TimeoutException
             or OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
             _view = _view with { State = "error", Message = "업데이트 정보를 확인하지 못했습니다: " + exception.Message };
@@ -66,7 +66,7 @@ public sealed class LauncherUpdateService
         {
             UseShellExecute = false,
             WorkingDirectory = _installRoot,
-            ArgumentList = { "--wait-for-process", Environment.ProcessId.ToString(), "--accept-update" }
+            ArgumentList = { "--wait-for-process", Environment.ProcessId.ToString(), "--profile", App.Profile, "--accept-update" }
         });
         Application.Current.Shutdown();
     }
