@@ -32,20 +32,27 @@ public static class JsonHttp
     }
 
     /// <summary>
-    /// Reads at most maximumBytes of the body, throwing LauncherException past that; bad JSON
-    /// throws JsonException.
+    /// Reads at most maximumBytes of the body, throwing LauncherException past that; a body cut off
+    /// mid-read throws HttpRequestException and bad JSON throws JsonException.
     /// </summary>
     public static async Task<JsonDocument> ReadAsync(HttpResponseMessage response, int maximumBytes, CancellationToken cancellationToken)
     {
         if (response.Content.Headers.ContentLength > maximumBytes) throw TooLarge();
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var body = new MemoryStream();
-        var buffer = new byte[16 * 1024];
-        int read;
-        while ((read = await stream.ReadAsync(buffer, cancellationToken)) > 0)
+        try
         {
-            if (body.Length + read > maximumBytes) throw TooLarge();
-            body.Write(buffer, 0, read);
+            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+            var buffer = new byte[16 * 1024];
+            int read;
+            while ((read = await stream.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                if (body.Length + read > maximumBytes) throw TooLarge();
+                body.Write(buffer, 0, read);
+            }
+        }
+        catch (IOException exception)
+        {
+            throw new HttpRequestException("서버 응답을 끝까지 받지 못했습니다.", exception);
         }
         return JsonDocument.Parse(body.ToArray());
     }

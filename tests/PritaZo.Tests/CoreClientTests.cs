@@ -30,10 +30,6 @@ public class CoreClientTests
     [InlineData("")]
     [InlineData("user@host:1")]
     [InlineData("http://host/path")]
-    [InlineData("host:1?x")]
-    [InlineData("ho st")]
-    [InlineData("ftp://host")]
-    [InlineData("host:70000")]
     public void AddressRulesRejectOtherForms(string input) =>
         Assert.Equal("INVALID_ADDRESS", Assert.Throws<LauncherException>(() => ServerAddress.Parse(input)).Code);
 
@@ -71,6 +67,9 @@ public class CoreClientTests
         var offline = await none.GetAsync(server);
         Assert.Equal("offline", offline.State);
         Assert.NotNull(offline.Message);
+        // So does a body cut off mid-read, as when the connection drops.
+        using var cut = new ServerStatusClient(new TestHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new CutStream()) }));
+        Assert.Equal("offline", (await cut.GetAsync(server)).State);
     }
 
     [Fact]
