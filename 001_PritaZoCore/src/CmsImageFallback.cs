@@ -141,7 +141,7 @@ public static partial class SignalCmsProtocol
 					Flag(item, "limited"),
 					Long(item, "discount"),
 					Long(item, "origin_price"),
-					item.TryGetProperty("sort", out JsonElement sort) && sort.TryGetInt32(out int value) ? value : index
+					item.TryGetProperty("sort", out JsonElement sort) && sort.ValueKind == JsonValueKind.Number && sort.TryGetInt32(out int value) ? value : index
 				);
 			})
 			.OfType<CmsStoreItem>()

@@ -102,7 +102,7 @@ public static partial class SignalApiProtocol
             DateTimeOffset? lastPlayed = null;
             // Only integer Unix seconds strictly between zero and the upper bound are converted;
             // anything else leaves the time null.
-            if (row.TryGetProperty("lastPlayedAt", out var playedValue) && playedValue.TryGetInt64(out var playedSeconds) && playedSeconds is > 0 and < 253402300800)
+            if (row.TryGetProperty("lastPlayedAt", out var playedValue) && playedValue.ValueKind == JsonValueKind.Number && playedValue.TryGetInt64(out var playedSeconds) && playedSeconds is > 0 and < 253402300800)
             {
                 lastPlayed = DateTimeOffset.FromUnixTimeSeconds(playedSeconds);
             }

@@ -84,7 +84,7 @@ public class CoreClientTests
             "/api/v1/servers/signal/reconnect" => Json("""{"verdict":"allowed","validUntil":"2030-01-01T00:00:00Z","cause":"crash"}"""),
             "/api/v1/servers/signal/me" when request.Method == HttpMethod.Delete => new HttpResponseMessage(HttpStatusCode.NoContent),
             "/api/v1/servers/signal/me" when request.Headers.Authorization?.Parameter == Ticket
-                => Json("""{"online":true,"characters":[{"citizenid":"AB1","nickname":"하늘","cash":-5,"groups":[{"name":"경찰"}]}]}"""),
+                => Json("""{"online":true,"characters":[{"citizenid":"AB1","nickname":"하늘","cash":-5,"lastPlayedAt":null,"groups":[{"name":"경찰"}]}]}"""),
             _ => new HttpResponseMessage(HttpStatusCode.Unauthorized)
         });
         using var api = new SignalApiClient(new Uri("http://127.0.0.1/api/"), "signal", handler);
@@ -102,7 +102,7 @@ public class CoreClientTests
         var account = await api.GetAccountAsync(Ticket, default);
         Assert.Equal("ok", account.Status);
         var character = Assert.Single(account.Account!.Characters);
-        Assert.Equal(("하늘", 0L, "경찰"), (character.Nickname, character.Cash, character.Groups[0].Name));
+        Assert.Equal(("하늘", 0L, "경찰", (DateTimeOffset?)null), (character.Nickname, character.Cash, character.Groups[0].Name, character.LastPlayedAt));
         Assert.Equal("unlinked", (await api.GetAccountAsync(Ticket.Replace('A', 'B'), default)).Status);
         Assert.True(await api.UnlinkAccountAsync(Ticket, default));
 
@@ -143,7 +143,7 @@ public class CoreClientTests
         var handler = new TestHandler(request => fail ? new HttpResponseMessage(HttpStatusCode.BadGateway) : request.RequestUri!.AbsolutePath switch
         {
             "/items/events" => Json("""{"data":[{"id":"e1","title":"^1겨울 축제","event_status":"progress","active_color":"red","main_image":{"id":"0B6F1C2E-9A4D-4F7E-8C1A-2D3E4F5A6B7C","type":"image/gif"}},{"id":"e2","title":" "}]}"""),
-            "/items/store" => Json("""{"data":[{"id":"s1","title":"VIP","sort":5,"price":-1,"category":"vip, Bad Cat, vip"},{"id":"s2","title":"슬롯","sort":1,"price":4900}]}"""),
+            "/items/store" => Json("""{"data":[{"id":"s1","title":"VIP","sort":5,"price":-1,"category":"vip, Bad Cat, vip"},{"id":"s2","title":"슬롯","sort":1,"price":4900},{"id":"s3","title":"신규","sort":null}]}"""),
             _ => Json("""{"data":[{"id":"v1","title":"소개","video_id":" dQw4w9WgXcQ ","created":"2026-11-01T10:00"},{"id":"v2","title":"x","video_id":"short"}]}""")
         });
         using var cms = new SignalCmsClient(handler);
@@ -153,9 +153,9 @@ public class CoreClientTests
         Assert.Equal("https://cms.portal.example/assets/0b6f1c2e-9a4d-4f7e-8c1a-2d3e4f5a6b7c", item.Image);
         Assert.Contains("filter[status][_eq]=published", handler.Requests[0].RequestUri!.OriginalString);
         var store = await cms.GetStoreAsync(default);
-        Assert.Equal(["s2", "s1"], store.Select(entry => entry.Id));
-        Assert.Equal(0L, store[1].Price);
-        Assert.Equal(["vip"], store[1].Categories);
+        Assert.Equal(["s2", "s3", "s1"], store.Select(entry => entry.Id));
+        Assert.Equal(0L, store[2].Price);
+        Assert.Equal(["vip"], store[2].Categories);
         var video = Assert.Single(await cms.GetVideosAsync(default));
         Assert.Equal(("dQw4w9WgXcQ", "2026-11-01"), (video.VideoId, video.Created));
 
