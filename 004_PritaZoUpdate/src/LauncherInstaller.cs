@@ -135,9 +135,11 @@ public static class LauncherInstaller
                 // From here on, any exception restores the previous folder from the backup.
                 Directory.Move(staging, finalRoot);
                 var setup = Path.Combine(finalRoot, "PritaZo.Setup.exe");
-                // With no setup path given, the setup program is taken from the old install; this
-                // must happen before the backup is deleted below.
-                var source = setupExecutable ?? Path.Combine(backup, "PritaZo.Setup.exe");
+                // With no setup path given, the setup program is taken from the old install: the
+                // backup, or the previous root when the launcher moves. This must happen before
+                // either is deleted below.
+                var source = setupExecutable ?? new[] { backup, previousRoot }.OfType<string>()
+                    .Select(root => Path.Combine(root, "PritaZo.Setup.exe")).FirstOrDefault(File.Exists);
                 if (File.Exists(source)) CopyWithProgress(source, setup, progress, cancellationToken);
                 progress.Report(new InstallProgress(96, "바로가기와 제거 정보를 등록하고 있습니다."));
                 CreateShortcuts(layout, desktopShortcut);
