@@ -11,11 +11,11 @@ out=artifacts
 package=$out/package
 rm -rf "$out"
 publish() { dotnet publish "$1" -c Release -r win-x64 --self-contained false -p:DebugType=none -o "$2" "${@:3}"; }
-publish 002_PritaZo/src/Bootstrapper "$package"
-publish 002_PritaZo/src/Updater "$package"
-publish 003_PritaZo/src "$package/app"
-publish 002_PritaZo/src/Setup "$out" -p:PublishSingleFile=true
-version=$(dotnet msbuild 003_PritaZo/src/PritaZo.csproj -getProperty:Version)
+publish src/PritaZo.Bootstrapper "$package"
+publish src/PritaZo.Updater "$package"
+publish src/PritaZo "$package/app"
+publish src/PritaZo.Setup "$out" -p:PublishSingleFile=true
+version=$(dotnet msbuild src/PritaZo/PritaZo.csproj -getProperty:Version)
 python3 - "$package" "$version" "$out/PritaZo.Package.zip" "$@" <<'PY'
 import json, os, sys, zipfile
 package, version, target = sys.argv[1:4]
