@@ -57,7 +57,7 @@ public sealed class GameLinkServer : IDisposable {
     /// assigned.
     /// </summary>
     private int _port;
-    public GameLinkServer(Func<GameLinkLauncherInfo> info, Action<string, string>? log = null, int port = 13180) {
+    public GameLinkServer(Func<GameLinkLauncherInfo> info, Action<string, string>? log = null, int port = GameLinkProtocol.Port) {
         (this.info, this.log, _port) = (info, log, port);
     }
     public int Port => _port;
@@ -218,7 +218,7 @@ public sealed class GameLinkServer : IDisposable {
     private async Task ReceivePlayerAsync(Stream stream, Request request, byte[] rest, bool trusted) {
         // Content-Length must be 1 to 4096, and the bytes already read past the header must not
         // exceed it; with a length of 100 and 40 bytes in rest, 60 more bytes are read.
-        if (!trusted || !int.TryParse(request.Header("content-length"), out var length) || length is < 1 or > 4096 || rest.Length > length) {
+        if (!trusted || !int.TryParse(request.Header("content-length"), out var length) || length is < 1 or > GameLinkProtocol.MaximumMessageBytes || rest.Length > length) {
             await RespondAsync(stream, 400, "Bad Request", null, trusted);
             return;
         }
@@ -269,7 +269,7 @@ public sealed class GameLinkServer : IDisposable {
     private async Task ReceiveLoopAsync(Session session) {
         var socket = session.Socket;
         // One message may take at most 4096 bytes, across all its fragments.
-        var buffer = new byte[4096];
+        var buffer = new byte[GameLinkProtocol.MaximumMessageBytes];
         var window = Stopwatch.StartNew();
         var count = 0;
         while (socket.State == WebSocketState.Open) {
@@ -417,7 +417,7 @@ public sealed class GameLinkServer : IDisposable {
         response.Append("Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n");
         // When cors is set, this adds the one fixed allowed origin, unlike the loading path, which
         // sends back the origin it was given.
-        if (cors) response.Append("Access-Control-Allow-Origin: ").Append("https://cfx-nui-sig_grid").Append("\r\nVary: Origin\r\n");
+        if (cors) response.Append("Access-Control-Allow-Origin: ").Append(GameLinkProtocol.AllowedOrigin).Append("\r\nVary: Origin\r\n");
         if (headers != null) response.Append(headers);
         if (body != null) response.Append("Content-Type: application/json; charset=utf-8\r\n");
         response.Append("Content-Length: ").Append(body?.Length ?? 0).Append("\r\n\r\n");

@@ -24,7 +24,7 @@ public static class LauncherInstaller
     /// </summary>
     private static readonly string[] RequiredFiles =
     [
-        "PritaZo.Bootstrapper.exe",
+        InstallLayout.BootstrapperFileName,
         "PritaZo.Updater.exe",
         "update-settings.json",
         "version.json",
@@ -134,12 +134,12 @@ public static class LauncherInstaller
             {
                 // From here on, any exception restores the previous folder from the backup.
                 Directory.Move(staging, finalRoot);
-                var setup = Path.Combine(finalRoot, "PritaZo.Setup.exe");
+                var setup = Path.Combine(finalRoot, InstallLayout.SetupFileName);
                 // With no setup path given, the setup program is taken from the old install: the
                 // backup, or the previous root when the launcher moves. This must happen before
                 // either is deleted below.
                 var source = setupExecutable ?? new[] { backup, previousRoot }.OfType<string>()
-                    .Select(root => Path.Combine(root, "PritaZo.Setup.exe")).FirstOrDefault(File.Exists);
+                    .Select(root => Path.Combine(root, InstallLayout.SetupFileName)).FirstOrDefault(File.Exists);
                 if (File.Exists(source)) CopyWithProgress(source, setup, progress, cancellationToken);
                 progress.Report(new InstallProgress(96, "바로가기와 제거 정보를 등록하고 있습니다."));
                 CreateShortcuts(layout, desktopShortcut);
@@ -188,8 +188,8 @@ public static class LauncherInstaller
         // setup program is refused, and nothing is removed. A missing folder passes, and the rest
         // of the cleanup still runs.
         if (Directory.Exists(finalRoot)
-            && !File.Exists(Path.Combine(finalRoot, "PritaZo.Bootstrapper.exe"))
-            && !File.Exists(Path.Combine(finalRoot, "PritaZo.Setup.exe")))
+            && !File.Exists(Path.Combine(finalRoot, InstallLayout.BootstrapperFileName))
+            && !File.Exists(Path.Combine(finalRoot, InstallLayout.SetupFileName)))
         {
             throw new InvalidOperationException("시그널 런처 설치 폴더가 아니어서 제거를 중단했습니다.");
         }
@@ -206,7 +206,7 @@ public static class LauncherInstaller
         // holds other content stays.
         var parent = Path.GetDirectoryName(finalRoot);
         if (parent is not null
-            && Path.GetFileName(parent).Equals("Signal", StringComparison.OrdinalIgnoreCase)
+            && Path.GetFileName(parent).Equals(InstallLayout.Publisher, StringComparison.OrdinalIgnoreCase)
             && Directory.Exists(parent)
             && !Directory.EnumerateFileSystemEntries(parent).Any())
         {
@@ -238,7 +238,7 @@ public static class LauncherInstaller
     public static void RefreshRegistration(
         string installRoot,
         string version,
-        string keyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\PritaZo")
+        string keyPath = InstallLayout.DefaultUninstallKeyPath)
     {
         using var key = Registry.CurrentUser.OpenSubKey(keyPath, true);
         if (key?.GetValue("InstallLocation") as string is not { } location ||
@@ -250,8 +250,8 @@ public static class LauncherInstaller
         }
         if (key.GetValue("DisplayVersion") as string != version)
             key.SetValue("DisplayVersion", version);
-        if (key.GetValue("Publisher") as string != "Signal")
-            key.SetValue("Publisher", "Signal");
+        if (key.GetValue("Publisher") as string != InstallLayout.Publisher)
+            key.SetValue("Publisher", InstallLayout.Publisher);
     }
 
     /// <summary>
@@ -266,7 +266,7 @@ public static class LauncherInstaller
         var previous = Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar);
         if (previous.Equals(Path.GetFullPath(layout.InstallRoot).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             return null;
-        return File.Exists(Path.Combine(previous, "PritaZo.Bootstrapper.exe")) ? previous : null;
+        return File.Exists(Path.Combine(previous, InstallLayout.BootstrapperFileName)) ? previous : null;
     }
 
     private static void MoveStartupEntry(InstallLayout layout, string previousRoot)
@@ -376,7 +376,7 @@ public static class LauncherInstaller
     {
         foreach (var directory in new[] { layout.StartMenuDirectory, layout.DesktopDirectory })
         {
-            foreach (var fileName in new[] { "시그널 런처.lnk", "PritaZo.lnk" })
+            foreach (var fileName in new[] { InstallLayout.KoreanShortcutFileName, InstallLayout.EnglishShortcutFileName })
                 yield return Path.Combine(directory, fileName);
         }
     }
@@ -411,7 +411,7 @@ public static class LauncherInstaller
     }
 
     private static void CreateShortcut(string path, InstallLayout layout)
-        => ShellShortcut.Create(path, layout.LauncherPath, layout.InstallRoot, "시그널 런처", layout.IconPath);
+        => ShellShortcut.Create(path, layout.LauncherPath, layout.InstallRoot, InstallLayout.ProductName, layout.IconPath);
 
     /// <summary>
     /// Writes the per-user uninstall entry, then reopens the key and throws if InstallLocation does
@@ -422,14 +422,14 @@ public static class LauncherInstaller
         var root = Path.GetFullPath(layout.InstallRoot);
         using (var key = Registry.CurrentUser.CreateSubKey(layout.UninstallKeyPath)!)
         {
-            key.SetValue("DisplayName", "시그널 런처");
+            key.SetValue("DisplayName", InstallLayout.ProductName);
             key.SetValue("DisplayVersion", version);
-            key.SetValue("Publisher", "Signal");
+            key.SetValue("Publisher", InstallLayout.Publisher);
             key.SetValue("InstallLocation", root);
             key.SetValue("DisplayIcon", layout.IconPath);
             // The optional QA root is forwarded on the uninstall command line; the quiet variant
             // only appends --silent.
-            var uninstall = "\"" + Path.Combine(root, "PritaZo.Setup.exe") + "\" --uninstall"
+            var uninstall = "\"" + Path.Combine(root, InstallLayout.SetupFileName) + "\" --uninstall"
                 + (layout.QaRoot is null ? "" : " --qa-root \"" + layout.QaRoot + "\"");
             key.SetValue("UninstallString", uninstall);
             key.SetValue("QuietUninstallString", uninstall + " --silent");

@@ -17,7 +17,7 @@ namespace PritaZo;
 public partial class App : Application
 {
     public static string Profile { get; private set; } = "default";
-    public static int LinkPort { get; private set; } = 13180;
+    public static int LinkPort { get; private set; } = Core.GameLinkProtocol.Port;
     public static string WorkingDirectory { get; private set; } = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     public static string? SmokeOutput { get; private set; }
     public static bool DevelopmentTarget { get; private set; }
