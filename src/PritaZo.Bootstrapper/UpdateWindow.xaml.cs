@@ -112,9 +112,9 @@ public partial class UpdateWindow
 
             // A mandatory update or --accept-update skips the prompt; the window still appears,
             // with the Later button hidden.
-            var visualAccepted = _startupArguments.Any(argument =>
+            var updateAccepted = _startupArguments.Any(argument =>
                 string.Equals(argument, "--accept-update", StringComparison.OrdinalIgnoreCase));
-            if (!_mandatoryUpdate && !visualAccepted)
+            if (!_mandatoryUpdate && !updateAccepted)
             {
                 if (!await AskForUpdateAsync(installed.Version, verified.Manifest.Version))
                 {
@@ -344,8 +344,8 @@ public partial class UpdateWindow
             // --accept-update is this Bootstrapper's visual transparency protocol,
             // not a launcher argument. Do not forward it into the app's startup
             // parser or it can look like an unknown option to the updated launcher.
-            if (string.Equals(arguments[index], "--accept-update", StringComparison.OrdinalIgnoreCase)) { continue; }
-            filtered.Add(arguments[index]);
+            if (string.Equals(argument, "--accept-update", StringComparison.OrdinalIgnoreCase)) { continue; }
+            filtered.Add(argument);
         }
         return filtered.ToArray();
     }

@@ -253,8 +253,7 @@ public sealed class AutoConnectPolicy
             // Example: attempts at 0 s, 30 s and 60 s are allowed; a fourth is refused until
             // Observe, ManualAttempted, Resume or an enable toggle resets the count. An attempt at
             // 45 s after one at 30 s is refused, because only 15 s have passed.
-            var observed = stable && _attempts < 3 && now >= _suspendedUntil && now - _lastAttempt >= TimeSpan.FromSeconds(30);
-            return observed;
+            return stable && _attempts < 3 && now >= _suspendedUntil && now - _lastAttempt >= TimeSpan.FromSeconds(30);
         }
     }
 

@@ -154,15 +154,14 @@ public sealed class GameLinkServer : IDisposable {
             } catch (Exception exception) when (exception is ObjectDisposedException or OperationCanceledException or SocketException) {
                 return;
             }
-            var handoff = client;
             // The handler task owns the client: whatever way it ends, the client is disposed and
             // the connection slot is released.
             _ = Task.Run(async () => {
                 try {
-                    await HandleAsync(handoff);
+                    await HandleAsync(client);
                 } catch (Exception exception) when (exception is IOException or SocketException or WebSocketException or ObjectDisposedException or OperationCanceledException) {
                 } finally {
-                    handoff.Dispose();
+                    client.Dispose();
                     _connections.Release();
                 }
             });

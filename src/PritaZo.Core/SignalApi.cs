@@ -36,11 +36,10 @@ public static partial class SignalApiProtocol
         // A missing or non-object reconnect or poll section becomes a default element whose
         // ValueKind is Undefined; later reads test ValueKind first because TryGetProperty throws
         // on non-object elements.
-        var reconnect = root.TryGetProperty("reconnect", out var reconnectText) && reconnectText.ValueKind == JsonValueKind.Object ? reconnectText : default;
-        var poll = root.TryGetProperty("poll", out var pollText) && pollText.ValueKind == JsonValueKind.Object ? pollText : default;
+        var reconnect = root.TryGetProperty("reconnect", out var reconnectSection) && reconnectSection.ValueKind == JsonValueKind.Object ? reconnectSection : default;
+        var poll = root.TryGetProperty("poll", out var pollSection) && pollSection.ValueKind == JsonValueKind.Object ? pollSection : default;
         var message = ServerAddress.CleanText(JsonHttp.Text(root, "message"), 200);
-        DateTimeOffset reboot;
-        DateTimeOffset? rebootAt = DateTimeOffset.TryParse(JsonHttp.Text(root, "rebootAt"), out reboot) ? reboot : null;
+        DateTimeOffset? rebootAt = DateTimeOffset.TryParse(JsonHttp.Text(root, "rebootAt"), out var reboot) ? reboot : null;
         var address = JsonHttp.Text(root, "address");
         // Reconnect counts as allowed when the section is absent or its flag is not a JSON
         // boolean. Numbers are clamped, not rejected: spreadSec 900 becomes 600, normalSec 5
@@ -62,8 +61,7 @@ public static partial class SignalApiProtocol
         var verdict = JsonHttp.Text(root, "verdict");
         if (verdict is not ("unknown" or "pending" or "allowed" or "denied")) { return null; }
         var cause = JsonHttp.Text(root, "cause");
-        DateTimeOffset expires;
-        DateTimeOffset? valid = DateTimeOffset.TryParse(JsonHttp.Text(root, "validUntil"), out expires) ? expires : null;
+        DateTimeOffset? valid = DateTimeOffset.TryParse(JsonHttp.Text(root, "validUntil"), out var expires) ? expires : null;
         // An allowed verdict without a parseable validUntil is turned into a denial with cause
         // invalid, so an allowed result always carries an expiry.
         if (verdict == "allowed" && valid is null) { return new ReconnectVerdict("denied", "invalid", false, null); }
@@ -115,11 +113,9 @@ public static partial class SignalApiProtocol
                 (int)Math.Min(Money(row, "todayMinutes"), 1440), Day(JsonHttp.Text(row, "todayDate"))));
         }
 
-        DateTimeOffset updated;
         // An unparseable timestamp becomes null and never fails the account.
-        DateTimeOffset? updatedAt = DateTimeOffset.TryParse(JsonHttp.Text(root, "updatedAt"), out updated) ? updated : null;
-        DateTimeOffset linked;
-        DateTimeOffset? linkedUntil = DateTimeOffset.TryParse(JsonHttp.Text(root, "linkedUntil"), out linked) ? linked : null;
+        DateTimeOffset? updatedAt = DateTimeOffset.TryParse(JsonHttp.Text(root, "updatedAt"), out var updated) ? updated : null;
+        DateTimeOffset? linkedUntil = DateTimeOffset.TryParse(JsonHttp.Text(root, "linkedUntil"), out var linked) ? linked : null;
         return new GameAccount(Flag(root, "online"), updatedAt, linkedUntil, characters);
     }
 

@@ -133,7 +133,7 @@ public sealed class FiveMService
 
         // The link scheme follows the edition: cfx for enhanced, fivem for legacy.
         var scheme = client.Edition == "enhanced" ? "cfx" : "fivem";
-        var link = PritaZo.Core.ServerAddress.Parse(server.Address).ProtocolUri(scheme);
+        var link = ServerAddress.Parse(server.Address).ProtocolUri(scheme);
 
         // The throttle starts only after detection and link building succeed, so those failures
         // can be retried at once.
@@ -219,7 +219,7 @@ public sealed class FiveMService
                 {
                     // The name filter runs first, so MainModule is read only for FiveM-family
                     // processes.
-                    if (!PritaZo.Core.FiveMRuntimeRules.IsFamilyProcess(process.ProcessName)) continue;
+                    if (!FiveMRuntimeRules.IsFamilyProcess(process.ProcessName)) continue;
                     if (process.MainModule?.FileName is not { } module
                         || !module.StartsWith(folder, StringComparison.OrdinalIgnoreCase)) continue;
                     // Kills the whole tree and waits up to 5000 ms. The count goes up even if the
@@ -270,7 +270,7 @@ public sealed class FiveMService
         var url = key switch
         {
             "fivem" => "https://fivem.net/",
-            "discord" or "website" or "store" or "youtube" => PritaZo.Core.SiteLinks.Get(key),
+            "discord" or "website" or "store" or "youtube" => SiteLinks.Get(key),
             "webview" => "https://developer.microsoft.com/microsoft-edge/webview2/",
             _ => throw new LauncherException("INVALID_LINK", "허용된 링크를 찾을 수 없습니다.")
         };
