@@ -13,7 +13,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 using PritaZo.Shared;
 using PritaZo.Update;

@@ -12,7 +12,6 @@ namespace PritaZo.Core;
 /// <summary>
 /// Automatic reconnect state machine:
 /// • It runs only when FiveM disconnected after entering the live game.
-/// — <c>ReconnectPolicyTests</c>
 /// </summary>
 public sealed class ReconnectPolicy
 {

@@ -12,7 +12,6 @@ namespace PritaZo.Core;
 /// Normalised server address:
 /// Origin = http://host:port/ (trailing slash included)
 /// ConnectTarget = host:port (default port when none was written), or the full URL for HTTPS
-/// — <c>ServerTests</c>
 /// </summary>
 public sealed record ServerAddress(Uri Origin, string ConnectTarget)
 {

@@ -9,7 +9,6 @@
  */
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace PritaZo.Update;
 

@@ -5,12 +5,6 @@
  */
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace PritaZo.Update;
 

@@ -5,7 +5,6 @@
  * thread-pool wait in the primary then restores its window on the UI thread. OnExit releases the
  * wait, the event and the mutex that OnStartup created.
  */
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Security.Principal;
 using System.Text.RegularExpressions;

@@ -3,7 +3,6 @@
  * of our own; recovery after an interrupted apply; and the failures that lead to a rollback.
  */
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using PritaZo.Update;
 using PritaZo.Updater;
