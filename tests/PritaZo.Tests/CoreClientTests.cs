@@ -1,6 +1,6 @@
 /*
- * J1 to J5: server addresses, game-server status, the server API client, the CMS client and site
- * links, through the real classes with requests answered by a handler.
+ * Server addresses, game-server status, the server API client, the CMS client and site links,
+ * through the real classes with requests answered by a handler.
  */
 using System.Net;
 using System.Text.Json;

@@ -1,5 +1,5 @@
 /*
- * J6: the game link server over real loopback sockets, with a ClientWebSocket as the in-game page.
+ * The game link server over real loopback sockets, with a ClientWebSocket as the in-game page.
  */
 using System.Net;
 using System.Net.Sockets;

@@ -1,6 +1,6 @@
 /*
- * J7 and J8: runtime classification, automatic connect spacing, stall timing, deferred connect
- * decisions and the automatic rejoin machine.
+ * Runtime classification, automatic connect spacing, stall timing, deferred connect decisions
+ * and the automatic rejoin machine.
  */
 using PritaZo.Core;
 

@@ -1,6 +1,6 @@
 /*
- * J9 and J10: the update check against a handed-in server with a real signature, the update
- * policy, and the safe path and zip extraction rules.
+ * The update check against a handed-in server with a real signature, the update policy, and the
+ * safe path and zip extraction rules.
  */
 using System.IO.Compression;
 using System.Net;

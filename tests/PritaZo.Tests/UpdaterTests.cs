@@ -1,5 +1,5 @@
 /*
- * J12: the updater's job through its own entry, on an install tree, a staged update and a request
+ * The updater's job through its own entry, on an install tree, a staged update and a request
  * of our own; recovery after an interrupted apply; and the failures that lead to a rollback.
  */
 using System.Security.Cryptography;
